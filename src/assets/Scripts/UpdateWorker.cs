@@ -2138,7 +2138,7 @@ class UpdateWorker : MonoBehaviour
         {
             LogDebug("process 1cnt:" + process + "dataLength:" + dataLength);
             //process Length
-            if (m_length == 0 && dataLength - process >= 4)
+            if (m_length == 0 && dataLength - process >= 4 - m_cacheCnt)
             {
                 int needCnt = 4 - m_cacheCnt;
                 Array.Copy(data, process, cache, m_cacheCnt, needCnt);
@@ -2152,10 +2152,10 @@ class UpdateWorker : MonoBehaviour
             }
             
             //process Length small
-            else if (m_length == 0 && dataLength - process < 4)
+            else if (m_length == 0 && dataLength - process < 4 - m_cacheCnt)
             {
-                Array.Copy(data, process, cache, 0, dataLength - process);
-                m_cacheCnt = dataLength - process;
+                Array.Copy(data, process, cache, m_cacheCnt, dataLength - process);
+                m_cacheCnt += dataLength - process;
                 process = dataLength;
                 LogDebug("not match process header size:" + process);
             }
