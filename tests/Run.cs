@@ -95,7 +95,7 @@ sealed class Run : IDisposable
         StepUntil(() => DateTime.Now > end);
     }
 
-    /// <summary>Clicks GUILayout buttons of the debug menu, one a frame.</summary>
+    /// <summary>Clicks GUILayout buttons of the debug menu, one a frame, and runs one frame more to draw what follows.</summary>
     public void Gui(params string[] labels)
     {
         foreach (string label in labels)
@@ -103,6 +103,7 @@ sealed class Run : IDisposable
             Player.Command("gui " + label);
             Player.Step();
         }
+        Player.Step();
     }
 
     /// <summary>The text of a Text in the update panel: Text("txtMsg").</summary>

@@ -69,7 +69,14 @@ public class Server
                 {
                     byte[] bytes = File.ReadAllBytes(path);
                     response.ContentLength64 = bytes.Length;
-                    response.OutputStream.Write(bytes, 0, bytes.Length);
+                    try
+                    {
+                        response.OutputStream.Write(bytes, 0, bytes.Length);
+                    }
+                    catch (HttpListenerException e)
+                    {
+                        Console.WriteLine("[Server] " + e.Message);
+                    }
                 }
             }
             response.Close();

@@ -450,6 +450,7 @@ class UpdateWorker : MonoBehaviour
             Global.Dic["ServerVersion"] = TryGetValue(versionDic, m_useDebugUpdateVersion ? "PrepareVersion" : "Version");
             Global.Dic["ServerBigVersion"] = TryGetValue(versionDic, m_useDebugUpdateVersion ? "PrepareBigVersion" : "BigVersion");
             Global.Dic["iOSUpdateAddress"] = TryGetValue(versionDic, "iOSUpdateAddress");
+            Global.Dic["googleEnAddress"] = TryGetValue(versionDic, "googleEnAddress");
             Global.Dic["ServerSmallVersion"] = TryGetValue(versionDic, m_useDebugUpdateVersion ? "PrepareSmallVersion" : "SmallVersion");
             Global.Dic["ServerVersionPatch"] = TryGetValue(versionDic, m_useDebugUpdateVersion ? "PreparePatchVersion" : "PatchVersion");
             Global.Dic["UpdateMode"] = TryGetValue(versionDic, "UpdateMode");
@@ -775,6 +776,10 @@ class UpdateWorker : MonoBehaviour
             }
 
             LogUser("開始下載...", "");
+            if (m_btnStopDownload != null)
+            {
+                m_btnStopDownload.gameObject.SetActive(true);
+            }
             m_isDownloading = true;
 
             m_downloadKBSizeMax = totalBytes / 1024;
