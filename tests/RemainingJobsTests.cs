@@ -1,18 +1,9 @@
 using System.IO;
 using UnityEngine;
 
-// CRC32 of the contents used here: "abc" 352441C2, "123456789" CBF43926.
 public class RemainingJobsTests
 {
-    static void Serve101(Run run)
-    {
-        run.Write(run.Cdn, "Version.txt", "Version=1.0.1\nBigVersion=1\nPrepareVersion=1.0.1\nPrepareBigVersion=1");
-        run.Write(run.Cdn, "VersionCheckDic.txt", "0.9.0=1.0.1");
-        run.Write(run.Cdn, "1.0.1/VersionInfo/FileList.txt", "a.txt=352441C2\nsub/b.txt=CBF43926");
-        run.Write(run.Cdn, "1.0.1/VersionInfo/FileSize.txt", "a.txt=3\nsub/b.txt=9");
-        run.Write(run.Cdn, "1.0.1/a.txt", "abc");
-        run.Write(run.Cdn, "1.0.1/sub/b.txt", "123456789");
-    }
+    const string FileSize101 = "a.txt=3\nsub/b.txt=9\nc.txt=9\n";
 
     [Fact]
     public void NewBigVersionOnAndroidOffersTheGoogleStore()
@@ -38,7 +29,7 @@ public class RemainingJobsTests
     {
         using (Run run = new Run())
         {
-            Serve101(run);
+            UpdateTests.Serve101(run, FileSize101);
             run.Start();
             run.StepUntil(() => File.Exists(Path.Combine(run.Sd, "TempDownload/a.txt")));
 
@@ -65,7 +56,8 @@ public class RemainingJobsTests
     {
         using (Run run = new Run())
         {
-            Serve101(run);
+            UpdateTests.Serve101(run, FileSize101);
+            run.Write(run.Cdn, "1.0.1/c.txt", "123456789");
             run.Write(run.Cdn, "Version.txt", "Version=1.0.0\nBigVersion=1\nPrepareVersion=1.0.1\nPrepareBigVersion=1");
             Player.Command("key A D G");
             run.Start();
@@ -89,7 +81,7 @@ public class RemainingJobsTests
         }
         using (Run run = new Run())
         {
-            Serve101(run);
+            UpdateTests.Serve101(run, FileSize101);
             Player.Command("key A D G");
             run.Start();
             run.StepUntil(() => Player.GuiLabels.Contains("Enter"));

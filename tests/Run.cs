@@ -112,7 +112,6 @@ sealed class Run : IDisposable
     public void Dispose()
     {
         Console.SetOut(m_console);
-        Console.WriteLine(Log);
         Server.Stop();
         Directory.Delete(m_root, true);
     }

@@ -9,7 +9,7 @@ public class UpdateTests
 {
     const string FileList101 = "a.txt=352441C2\nsub/b.txt=CBF43926\nc.txt=CBF43926\n";
 
-    static void Serve101(Run run, string fileSize)
+    internal static void Serve101(Run run, string fileSize)
     {
         run.Write(run.Cdn, "Version.txt", "Version=1.0.1\nBigVersion=1\nSmallVersion=2");
         run.Write(run.Cdn, "VersionCheckDic.txt", "0.9.0=1.0.1");
