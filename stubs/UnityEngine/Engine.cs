@@ -239,7 +239,7 @@ namespace UnityEngine
             {
                 object current = coroutine.m_routine.Current;
                 bool waiting = current is WWW www ? !www.isDone : current is WaitForSeconds wait && Time.time < wait.m_until;
-                if (!waiting && s_coroutines.Contains(coroutine))
+                if (!waiting)
                 {
                     Resume(coroutine);
                 }
