@@ -68,6 +68,7 @@ public class UpdateTests
             string tip = run.Text("PanelTip/background/Scroll/Text");
             Assert.Contains("最新版本為1.0.1，需要下載約2.86MB", tip);
             Assert.EndsWith("Fixes.\n\nMore fixes.", tip);
+            Assert.True(Player.Find("btnCancel").activeInHierarchy);
             run.StepFor(0.3);
             Assert.DoesNotContain("GET /1.0.1/a.txt", run.Log);
 
@@ -88,6 +89,7 @@ public class UpdateTests
             run.Start();
 
             run.StepUntil(() => run.Text("PanelTip/background/btnOk/Text") == "重試");
+            Assert.True(Player.Find("btnCancel").activeInHierarchy);
             run.StepUntil(() => run.Server.Posts.Any(form => form.Contains("&code=1013&") && form.Contains("SerCRC:352441C2 fileCRC:AB40D461")));
             Assert.Equal(3, run.Log.Split("[Server] GET /1.0.1/a.txt").Length - 1);
 
@@ -101,6 +103,26 @@ public class UpdateTests
             run.StepUntil(() => run.GameStarted);
 
             AssertUpdatedTo101(run);
+        }
+    }
+
+    [Fact]
+    public void FailedWriteOfAFileKeepsTheOldVersionForTheNextStart()
+    {
+        foreach (string blocked in new[] { "TempDownload/sub", "Resources/sub" })
+        {
+            using (Run run = new Run())
+            {
+                Serve101(run, "a.txt=3\nsub/b.txt=9\nc.txt=9\n");
+                run.Write(run.Sd, blocked, "a file where a folder goes");
+                run.Start();
+
+                run.StepUntil(() => run.GameStarted);
+
+                Assert.Contains(blocked.StartsWith("Temp") ? "APM Log[1014]" : "APM Log[1015]", run.Log);
+                Assert.False(File.Exists(Path.Combine(run.Sd, "VersionInfo/CurrentVersion.txt")));
+                Assert.Equal("a.txt=E8B7BE43\nold.txt=E8B7BE43", run.Read(run.Sd, "VersionInfo/FileList.txt"));
+            }
         }
     }
 
@@ -154,6 +176,14 @@ public class UpdateTests
             Assert.Contains("[txtMsg] 已經是最新版本", run.Log);
             Assert.DoesNotContain("GET /0.9.0/", run.Log);
         }
+        using (Run run = new Run("Version=1.9.0"))
+        {
+            run.Write(run.Cdn, "Version.txt", "Version=1.10.0\nBigVersion=1");
+            run.Write(run.Cdn, "VersionCheckDic.txt", "0.8.0=0.9.0");
+            run.Start();
+
+            run.StepUntil(() => run.Log.Contains("GET /1.10.0/VersionInfo/FileList.txt"));
+        }
     }
 
     [Fact]
@@ -162,7 +192,7 @@ public class UpdateTests
         using (Run run = new Run("IsSmallPkg=1"))
         {
             List<byte> dat = new List<byte>();
-            foreach ((string name, string content) in new[] { ("res/a.txt", "a"), ("res/deep/b.txt", "abc") })
+            foreach ((string name, string content) in new[] { ("c.txt", "123456789"), ("res/a.txt", "a"), ("res/deep/b.txt", "abc") })
             {
                 dat.AddRange(System.BitConverter.GetBytes(1 + name.Length + content.Length));
                 dat.Add((byte)name.Length);
@@ -170,9 +200,9 @@ public class UpdateTests
             }
             run.Write(run.Cdn, "Version.txt", "Version=1.0.0\nBigVersion=1\nUpdateMode=1\nPatchVersion=P1");
             run.Write(run.Cdn, "VersionCheckDic.txt", "0.9.0=1.0.0");
-            run.Write(run.Cdn, "1.0.0/VersionInfo/FileList.txt", "res/a.txt=E8B7BE43\nres/deep/b.txt=352441C2");
+            run.Write(run.Cdn, "1.0.0/VersionInfo/FileList.txt", "res/a.txt=E8B7BE43\nres/deep/b.txt=352441C2\nc.txt=CBF43926");
             run.Write(run.Cdn, "1.0.0/VersionInfo/FileSize.txt", "res/a.txt=1\nres/deep/b.txt=3");
-            run.Write(run.Cdn, "P1/patch/VersionInfo/FileList.txt", "res/a.txt=E8B7BE43\nres/deep/b.txt=352441C2");
+            run.Write(run.Cdn, "P1/patch/VersionInfo/FileList.txt", "res/a.txt=E8B7BE43\nres/deep/b.txt=352441C2\nc.txt=CBF43926");
             run.Write(run.Cdn, "P1/patch/meta.txt", "Length=" + dat.Count);
             File.WriteAllBytes(Path.Combine(run.Cdn, "P1/patch/P1.dat"), dat.ToArray());
             UpdateWorker worker = run.Start();
@@ -181,6 +211,7 @@ public class UpdateTests
 
             Assert.Equal("a", run.Read(run.Sd, "Resources/res/a.txt"));
             Assert.Equal("abc", run.Read(run.Sd, "Resources/res/deep/b.txt"));
+            Assert.Equal("123456789", run.Read(run.Sd, "Resources/c.txt"));
             Assert.Equal("Version=1.0.0", run.Read(run.Sd, "VersionInfo/CurrentVersion.txt"));
             Assert.Equal("", run.Text("PanelTip/background/Scroll/Text"));
             Assert.DoesNotContain("GET /1.0.0/res/", run.Log);

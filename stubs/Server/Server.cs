@@ -1,6 +1,6 @@
 // Stand-in for the game's update server (CDN) and its APM log server, on HttpListener at http://+:PORT/ so that
 // requests proxied for any host (apm.example among them) reach it: GET serves the files under a folder (query
-// strings ignored, 404 when missing); POST prints the posted APM form and keeps it.
+// strings ignored, 404 when missing); POST prints the posted APM form, URL-decoded, and keeps it.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -52,7 +52,7 @@ public class Server
             HttpListenerResponse response = context.Response;
             if (context.Request.HttpMethod == "POST")
             {
-                string form = new StreamReader(context.Request.InputStream).ReadToEnd();
+                string form = WebUtility.UrlDecode(new StreamReader(context.Request.InputStream).ReadToEnd());
                 Console.WriteLine("[Server] APM post to " + context.Request.Url + ": " + form);
                 lock (m_posts)
                 {

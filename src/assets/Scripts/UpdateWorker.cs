@@ -32,6 +32,7 @@ class UpdateWorker : MonoBehaviour
     private GameObject m_panelTip;
     private Button m_btnStopDownload;
     private bool m_isUsingHttps;
+    private bool m_isSaveFailed;
     private DownloadState m_downloadState;
     private bool m_stopDownload;
     private WWW m_www;
@@ -485,7 +486,7 @@ class UpdateWorker : MonoBehaviour
 
                 LogDebug("VersionCheckDic匹配：包内" + Global.appVersion + "-->" + versionCheckDic[Global.appVersion]);
             }
-            else if (Global.appVersion.CompareTo(Global.Dic["ServerVersion"]) > 0)
+            else if (CompareVersion(Global.appVersion, Global.Dic["ServerVersion"].ToString()) > 0)
             {
                 Global.Dic["ServerVersion"] = Global.currentVersion;
                 Global.Dic["ServerBigVersion"] = Global.Dic["LocalBigVersion"];
@@ -555,6 +556,16 @@ class UpdateWorker : MonoBehaviour
         }
 
         return !NeedPackageUpdate() && ((((Global.currentVersion != serVersion || (!string.IsNullOrEmpty(svrSmallVersion) && Global.currentVersion == serVersion && curSmallVersion != svrSmallVersion)) && !string.IsNullOrEmpty(serVersion))) || IsSmallPkgNotUpdated());
+    }
+
+    private static int CompareVersion(string a, string b)
+    {
+        Version versionA, versionB;
+        if (Version.TryParse(a, out versionA) && Version.TryParse(b, out versionB))
+        {
+            return versionA.CompareTo(versionB);
+        }
+        return a.CompareTo(b);
     }
 
     private bool NeedPackageUpdate()
@@ -757,7 +768,7 @@ class UpdateWorker : MonoBehaviour
                     {
                         m_downloadState = DownloadState.DenyDownload;
                         m_panelTip.SetActive(false);
-                    });
+                    }, true);
                 while (m_downloadState == DownloadState.WaitChoosen)
                 {
                     yield return null;
@@ -877,6 +888,7 @@ class UpdateWorker : MonoBehaviour
             catch (Exception e)
             {
                 SendLogServerUnique(1015,e.Message);
+                m_isSaveFailed = true;
             }
 
 
@@ -898,23 +910,26 @@ class UpdateWorker : MonoBehaviour
             {
                 fileSizeListBuilder.AppendLine(keyValue.Key + "=" + keyValue.Value);
             }
-            try
+            if (!m_isSaveFailed) //整合失败时不保存版本，下次启动重新下载
             {
-                File.WriteAllText(SdRootPath + InfoDir + "FileList.txt", fileListBuilder.ToString());
-                File.WriteAllText(SdRootPath + InfoDir + "FileSize.txt", fileSizeListBuilder.ToString());
+                try
+                {
+                    File.WriteAllText(SdRootPath + InfoDir + "FileList.txt", fileListBuilder.ToString());
+                    File.WriteAllText(SdRootPath + InfoDir + "FileSize.txt", fileSizeListBuilder.ToString());
 
-                LogUser("保存版本號", serverVersion);
+                    LogUser("保存版本號", serverVersion);
 
 
-                Global.currentVersion = serverVersion;
-                Global.Dic["currentSmallVersion"] = serverSmallVersion;
+                    Global.currentVersion = serverVersion;
+                    Global.Dic["currentSmallVersion"] = serverSmallVersion;
 
-                File.WriteAllText(SdRootPath + InfoDir + "CurrentVersion.txt", "Version=" + serverVersion);
-                File.WriteAllText(SdRootPath + InfoDir + "CurrentSmallVersion.txt", "SmallVersion=" + serverSmallVersion);
-            }
-            catch (Exception e)
-            {
-                SendLogServerUnique(1016,e.Message);
+                    File.WriteAllText(SdRootPath + InfoDir + "CurrentVersion.txt", "Version=" + serverVersion);
+                    File.WriteAllText(SdRootPath + InfoDir + "CurrentSmallVersion.txt", "SmallVersion=" + serverSmallVersion);
+                }
+                catch (Exception e)
+                {
+                    SendLogServerUnique(1016,e.Message);
+                }
             }
 
             try
@@ -1389,6 +1404,7 @@ class UpdateWorker : MonoBehaviour
             Button btn = btnOkTrans.GetComponent<Button>();
             if (btn != null)
             {
+                btn.onClick.RemoveAllListeners();
                 if (okCallback != null)
                 {
                     btn.onClick.AddListener(okCallback);
@@ -1408,6 +1424,7 @@ class UpdateWorker : MonoBehaviour
             Button btn = cancelOkTrans.GetComponent<Button>();
             if (btn != null)
             {
+                btn.onClick.RemoveAllListeners();
                 if (cancelCallback != null)
                 {
                     btn.onClick.AddListener(cancelCallback);
@@ -1458,6 +1475,7 @@ class UpdateWorker : MonoBehaviour
                 m_isUsingHttps = false;
                 if (oldUsingHttps)
                 {
+                    currentUrl = url;
                     SendLogServer(errorCode,"文件多次下载失败 " + url.Replace("http://", "https://") + " " + errorLog);
                 }
             }
@@ -1538,7 +1556,7 @@ class UpdateWorker : MonoBehaviour
                     {
                         m_downloadState = DownloadState.DenyDownload;
                         m_panelTip.SetActive(false);
-                    }, false, "重試", "退出");
+                    }, true, "重試", "退出");
 
                 while (m_downloadState == DownloadState.WaitChoosen)
                 {
@@ -1730,6 +1748,7 @@ class UpdateWorker : MonoBehaviour
         catch(Exception e)
         {
             SendLogServerUnique(1014,e.Message);
+            m_isSaveFailed = true;
         }
     }
 
@@ -1993,7 +2012,7 @@ class UpdateWorker : MonoBehaviour
         sb.Append("&code=");
         sb.Append(code);
         sb.Append("&code_msg=");
-        sb.Append(msg);
+        sb.Append(Uri.EscapeDataString(msg));
         sb.Append("&did=");
         sb.Append(SystemInfo.deviceUniqueIdentifier);
         sb.Append("&device=");
@@ -2025,13 +2044,26 @@ class UpdateWorker : MonoBehaviour
             {
                 string ip = DnsRetryGet(APM_HOST);
 
-                if (!ip.Equals("0")) //判断是否取到了ip
+                try
                 {
-                    Debug.Log("获取到DNS重连IP: " + ip);
-                    HttpRequest(data.ToString(), new WebProxy(ip, 80));
+                    if (!ip.Equals("0")) //判断是否取到了ip
+                    {
+                        Debug.Log("获取到DNS重连IP: " + ip);
+                        HttpRequest(data.ToString(), new WebProxy(ip, 80));
+                    }
+                }
+                catch (WebException)
+                {
                 }
 
-                HttpRequest(GetPostApmData(1204, string.Format("ip:{0} status:{1} msg:{2}", ip, e.Status, e.Message)));
+                try
+                {
+                    //后台线程不能调用引擎接口，沿用主线程取得的设备信息
+                    HttpRequest(Regex.Replace(data.ToString(), "&code=.*?&did=", "&code=1204&code_msg=" + Uri.EscapeDataString(string.Format("ip:{0} status:{1} msg:{2}", ip, e.Status, e.Message)) + "&did="));
+                }
+                catch (WebException)
+                {
+                }
             }
         }
     }
@@ -2101,14 +2133,14 @@ class UpdateWorker : MonoBehaviour
         {
             if (!t.sprite || !t.sprite.texture)
             {
-                return;
+                continue;
             }
 
             string path = t.sprite.texture.name;
             string[] names = path.Split('_');
             if (names.Length < 2)
             {
-                return;
+                continue;
             }
             string mat = t.materialForRendering.shader.name;
             if (mat == "UI/Default" || mat == "UI/SpriteETC")
@@ -2205,6 +2237,7 @@ class UpdateWorker : MonoBehaviour
         }catch(Exception e)
         {
             SendLogServerUnique(1014,e.Message);
+            m_isSaveFailed = true;
         }
     }
 
@@ -2215,7 +2248,7 @@ class UpdateWorker : MonoBehaviour
         int index = m_fileName.IndexOf("/");
         bool isInFolder = index != -1;
 
-        if (isInFolder)
+        if (isInFolder || !Directory.Exists(downLoadPath))
         {
             string folderName = Path.GetDirectoryName(m_fileName);
             string folderPath = downLoadPath + folderName;
