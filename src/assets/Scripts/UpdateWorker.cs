@@ -663,8 +663,8 @@ class UpdateWorker : MonoBehaviour
             {
                 if (outsideDic == null || !outsideDic.ContainsKey(keyValue.Key))
                 {
-                    string localServerCRC = localVersionDic.ContainsKey(keyValue.Key) ? localVersionDic[keyValue.Key] : null;
-                    if (localServerCRC != keyValue.Value)
+                    string localCRC = localVersionDic.ContainsKey(keyValue.Key) ? localVersionDic[keyValue.Key] : null;
+                    if (localCRC != keyValue.Value)
                     {
                         allFilesToKeep.Add(keyValue.Key);
                         if (
@@ -815,10 +815,10 @@ class UpdateWorker : MonoBehaviour
                 ReceiveData(patchBytes, patchBytes.Length);
                 foreach (string file in Directory.GetFiles(SdRootPath + DownloadDir, "*", SearchOption.AllDirectories))
                 {
-                    string rf = file.Replace(SdRootPath + DownloadDir, "");
-                    if (!allFilesToKeep.Contains(rf))
+                    string relativePath = file.Replace(SdRootPath + DownloadDir, "");
+                    if (!allFilesToKeep.Contains(relativePath))
                     {
-                        allFilesToKeep.Add(rf);
+                        allFilesToKeep.Add(relativePath);
                     }
                 }
                 m_downloadFiles++;
@@ -1101,7 +1101,7 @@ class UpdateWorker : MonoBehaviour
             Type driverType = clientAssembly.GetType("Driver", true);
             GameObject driverGo = new GameObject("Driver");
             driverGo.AddComponent(driverType);
-            DestorySelf();
+            DestroySelf();
             m_totalProgress = 100;
             LogUser("遊戲載入啟動中,請稍後...", "");
             if (www.assetBundle != null)
@@ -1125,21 +1125,21 @@ class UpdateWorker : MonoBehaviour
     {
         LogUser("遊戲啟動中,請稍後...", "");
         Application.LoadLevelAdditive("Driver");
-        DestorySelf();
+        DestroySelf();
     }
 
     private void FnSdkCheckUpdate()
     {
-        AndroidJavaClass javaOb = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
-        AndroidJavaObject currAP = javaOb.GetStatic<AndroidJavaObject>("currentActivity");
+        AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
+        AndroidJavaObject currentActivity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
 
 
-        currAP.Call("setAndroidCallbackUnityObjectName", gameObject.name);
-        currAP.Call("setDebug", true.ToString());
-        currAP.Call("checkUpdate");
+        currentActivity.Call("setAndroidCallbackUnityObjectName", gameObject.name);
+        currentActivity.Call("setDebug", true.ToString());
+        currentActivity.Call("checkUpdate");
 
-        currAP.Call("OpenLog");
-        currAP.Call("StartLoadingLog");
+        currentActivity.Call("OpenLog");
+        currentActivity.Call("StartLoadingLog");
 
         SetParamsInSdk();
 
@@ -1326,14 +1326,14 @@ class UpdateWorker : MonoBehaviour
     private void Update()
     {
         float curDownloadProgress = m_www == null ? 1 : m_www.progress;
-        int downloadKbSizeTTL = m_downloadKBSize + (int)(m_downloadingKBSize * curDownloadProgress);
+        int downloadKbSizeTotal = m_downloadKBSize + (int)(m_downloadingKBSize * curDownloadProgress);
 
 
-        int progressValue = m_totalProgress + (m_isDownloading && m_downloadKBSizeMax > 0 ? (98 - 10) * downloadKbSizeTTL / m_downloadKBSizeMax : 0);
+        int progressValue = m_totalProgress + (m_isDownloading && m_downloadKBSizeMax > 0 ? (98 - 10) * downloadKbSizeTotal / m_downloadKBSizeMax : 0);
 
         if (m_txtTotalDetailProgress != null)
         {
-            m_txtTotalDetailProgress.text = string.Format("下載進度：{0}KB/{1}KB  ({2}/{3})", downloadKbSizeTTL, m_downloadKBSizeMax, m_downloadFiles, m_downloadFilesMax);
+            m_txtTotalDetailProgress.text = string.Format("下載進度：{0}KB/{1}KB  ({2}/{3})", downloadKbSizeTotal, m_downloadKBSizeMax, m_downloadFiles, m_downloadFilesMax);
         }
         if (m_txtTotalProgress != null)
         {
@@ -1358,7 +1358,7 @@ class UpdateWorker : MonoBehaviour
         }
     }
 
-    private void DestorySelf()
+    private void DestroySelf()
     {
         if (m_eventSystemGo != null)
         {
@@ -1417,11 +1417,11 @@ class UpdateWorker : MonoBehaviour
             }
         }
 
-        Transform cancelOkTrans = panelTipTrans.Find("background/btnCancel");
+        Transform btnCancelTrans = panelTipTrans.Find("background/btnCancel");
 
-        if (cancelOkTrans != null)
+        if (btnCancelTrans != null)
         {
-            Button btn = cancelOkTrans.GetComponent<Button>();
+            Button btn = btnCancelTrans.GetComponent<Button>();
             if (btn != null)
             {
                 btn.onClick.RemoveAllListeners();
@@ -1432,7 +1432,7 @@ class UpdateWorker : MonoBehaviour
 
                 if (!string.IsNullOrEmpty(cancel))
                 {
-                    cancelOkTrans.Find("Text").GetComponent<Text>().text = cancel;
+                    btnCancelTrans.Find("Text").GetComponent<Text>().text = cancel;
                 }
                 btn.gameObject.SetActive(showCancel);
             }
@@ -1457,7 +1457,7 @@ class UpdateWorker : MonoBehaviour
         return www;
     }
 
-    private IEnumerator BeginSafeDownload(string url, Func<Dictionary<string, string>, object> readFunc, int errorCode = 0, string crc = null, Dictionary<string, string> dic2 = null)
+    private IEnumerator BeginSafeDownload(string url, Func<Dictionary<string, string>, object> readFunc, int errorCode = 0, string crc = null, Dictionary<string, string> threeFieldDic = null)
     {
         string currentUrl = url;
         LogDebug("开始安全下载：" + currentUrl);
@@ -1493,7 +1493,7 @@ class UpdateWorker : MonoBehaviour
                 yield return null;
             }
 
-            result = readFunc(dic2);
+            result = readFunc(threeFieldDic);
             if (result != null)
             {
                 if (crc == null || !(result is byte[]))
@@ -1638,9 +1638,9 @@ class UpdateWorker : MonoBehaviour
         return bytes;
     }
 
-    private Dictionary<string, string> ReadSimpleConfig(Dictionary<string, string> dic2 = null)
+    private Dictionary<string, string> ReadSimpleConfig(Dictionary<string, string> threeFieldDic = null)
     {
-        const bool LogBeforParse = false;
+        const bool LogBeforeParse = false;
 
         if (m_www == null) return null;
 
@@ -1678,7 +1678,7 @@ class UpdateWorker : MonoBehaviour
             m_www = null;
             return null;
         }
-        if (LogBeforParse)
+        if (LogBeforeParse)
         {
             Debug.Log(config);
         }
@@ -1690,15 +1690,15 @@ class UpdateWorker : MonoBehaviour
             string[] kv = lines[j].Split('=');
             if (kv.Length > 0)
             {
-                if (dic2 != null && kv.Length >= 3)
+                if (threeFieldDic != null && kv.Length >= 3)
                 {
                     if (kv[2] == "outside")
                     {
-                        dic2[kv[0]] = kv[1];
+                        threeFieldDic[kv[0]] = kv[1];
                     }
                     else
                     {
-                        dic2[kv[0]] = kv[2];
+                        threeFieldDic[kv[0]] = kv[2];
                     }
                 }
 
@@ -1759,10 +1759,10 @@ class UpdateWorker : MonoBehaviour
 
     private void SdCreateDirectory(string filePath)
     {
-        string temp = Path.GetDirectoryName(SdRootPath + filePath);
-        if (temp != null && !Directory.Exists(temp))
+        string directory = Path.GetDirectoryName(SdRootPath + filePath);
+        if (directory != null && !Directory.Exists(directory))
         {
-            Directory.CreateDirectory(temp);
+            Directory.CreateDirectory(directory);
         }
     }
 
@@ -1840,7 +1840,7 @@ class UpdateWorker : MonoBehaviour
 
     private static uint[] MakeCRC32Table()
     {
-        uint[] temp = new uint[256];
+        uint[] table = new uint[256];
         uint i, crc;
         for (i = 0; i < 256; i++)
         {
@@ -1855,10 +1855,10 @@ class UpdateWorker : MonoBehaviour
                 {
                     crc = (crc >> 1) ^ 0xEDB88320;
                 }
-                temp[i] = crc;
+                table[i] = crc;
             }
         }
-        return temp;
+        return table;
     }
 
     static private uint CRC32(byte[] bytes)
@@ -2090,35 +2090,35 @@ class UpdateWorker : MonoBehaviour
         webResponse.Close();
     }
 
-    static private string DnsRetryGet(string doMain)
+    static private string DnsRetryGet(string domain)
     {
-        string getIP;
+        string ip;
         string getUrl = "http://119.29.29.29/d?dn="; //119.29.29.29 dnspod.com 的公共DNS服务
-        Regex r = new Regex(@"((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)");
+        Regex ipRegex = new Regex(@"((2[0-4]\d|25[0-5]|[01]?\d\d?)\.){3}(2[0-4]\d|25[0-5]|[01]?\d\d?)");
 
         try
         {
-            getUrl = doMain.Length > 1 ? getUrl + doMain : "";
+            getUrl = domain.Length > 1 ? getUrl + domain : "";
 
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(getUrl);
             request.Method = "GET";
             request.Timeout = 5000;
             WebResponse webResponse = request.GetResponse();
             StreamReader streamReader = new StreamReader(webResponse.GetResponseStream(), Encoding.UTF8);
-            string respose = streamReader.ReadToEnd();
-            string[] xs = respose.Split(';');
+            string response = streamReader.ReadToEnd();
+            string[] ips = response.Split(';');
 
             streamReader.Close();
             webResponse.Close();
 
-            getIP = r.IsMatch(xs[0]) ? xs[0] : "0";
+            ip = ipRegex.IsMatch(ips[0]) ? ips[0] : "0";
         }
         catch
         {
             return "0";
         }
 
-        return getIP;
+        return ip;
     }
 
     #endregion
@@ -2136,14 +2136,14 @@ class UpdateWorker : MonoBehaviour
                 continue;
             }
 
-            string path = t.sprite.texture.name;
-            string[] names = path.Split('_');
+            string textureName = t.sprite.texture.name;
+            string[] names = textureName.Split('_');
             if (names.Length < 2)
             {
                 continue;
             }
-            string mat = t.materialForRendering.shader.name;
-            if (mat == "UI/Default" || mat == "UI/SpriteETC")
+            string shaderName = t.materialForRendering.shader.name;
+            if (shaderName == "UI/Default" || shaderName == "UI/SpriteETC")
             {
                 Material m = new Material(etcShader);
                 m.SetTexture("_AlphaTex", alphaTex);
@@ -2226,12 +2226,12 @@ class UpdateWorker : MonoBehaviour
         try
         {
             //首位文件名长度
-            byte uint8 = proto[0];
-            m_fileName = Encoding.UTF8.GetString(proto, 1, uint8);
+            byte fileNameLength = proto[0];
+            m_fileName = Encoding.UTF8.GetString(proto, 1, fileNameLength);
                     
                         
             var stream = File.Create(GetDownloadFilePath());
-            var fileContentStartPosition = 1 + uint8;
+            var fileContentStartPosition = 1 + fileNameLength;
             stream.Write(proto, fileContentStartPosition, proto.Length - fileContentStartPosition);
             stream.Close();
         }catch(Exception e)
@@ -2243,15 +2243,15 @@ class UpdateWorker : MonoBehaviour
 
     string GetDownloadFilePath()
     {
-        string downLoadPath = SdRootPath + DownloadDir;
+        string downloadPath = SdRootPath + DownloadDir;
 
         int index = m_fileName.IndexOf("/");
         bool isInFolder = index != -1;
 
-        if (isInFolder || !Directory.Exists(downLoadPath))
+        if (isInFolder || !Directory.Exists(downloadPath))
         {
             string folderName = Path.GetDirectoryName(m_fileName);
-            string folderPath = downLoadPath + folderName;
+            string folderPath = downloadPath + folderName;
 
             if (!Directory.Exists(folderPath))
             {
@@ -2259,6 +2259,6 @@ class UpdateWorker : MonoBehaviour
             }
         }
 
-        return downLoadPath + m_fileName;
+        return downloadPath + m_fileName;
     }
 }
