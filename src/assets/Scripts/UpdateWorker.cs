@@ -1941,9 +1941,7 @@ class UpdateWorker : MonoBehaviour
 
     private static long GetTimeStamp()
     {
-        DateTime dt = DateTime.Now;
-        DateTime t2 = dt.AddDays(1);
-        return (t2.ToUniversalTime().Ticks) / 10000000;
+        return DateTime.Now.AddDays(1).ToUniversalTime().Ticks / TimeSpan.TicksPerSecond;
     }
     #endregion
 
@@ -2159,7 +2157,7 @@ class UpdateWorker : MonoBehaviour
     }
 
     private int m_cacheCnt;
-    byte[] cache = new byte[4];
+    byte[] cache = new byte[DOWNLOAD_HEADER_SIZE];
     byte type = 1;
     private int downloaded;
     private int m_length = 0;
@@ -2175,9 +2173,9 @@ class UpdateWorker : MonoBehaviour
         {
             LogDebug("process 1cnt:" + process + "dataLength:" + dataLength);
             //process Length
-            if (m_length == 0 && dataLength - process >= 4 - m_cacheCnt)
+            if (m_length == 0 && dataLength - process >= DOWNLOAD_HEADER_SIZE - m_cacheCnt)
             {
-                int needCnt = 4 - m_cacheCnt;
+                int needCnt = DOWNLOAD_HEADER_SIZE - m_cacheCnt;
                 Array.Copy(data, process, cache, m_cacheCnt, needCnt);
                 m_length = ToInt(cache);
                 m_cacheCnt = 0;
@@ -2189,7 +2187,7 @@ class UpdateWorker : MonoBehaviour
             }
             
             //process Length small
-            else if (m_length == 0 && dataLength - process < 4 - m_cacheCnt)
+            else if (m_length == 0 && dataLength - process < DOWNLOAD_HEADER_SIZE - m_cacheCnt)
             {
                 Array.Copy(data, process, cache, m_cacheCnt, dataLength - process);
                 m_cacheCnt += dataLength - process;
