@@ -1934,9 +1934,7 @@ class UpdateWorker : MonoBehaviour
 
     static public string GetStreamingAssetsPath()
     {
-        string str = "";
-        str = "jar:file://" + Application.dataPath + "!/assets/";
-        return str;
+        return "jar:file://" + Application.dataPath + "!/assets/";
     }
 
     private static long GetTimeStamp()
@@ -2006,7 +2004,7 @@ class UpdateWorker : MonoBehaviour
         sb.Append("&server_id=0");
         sb.Append("&uid=0");
         sb.Append("&log_time=");
-        sb.Append(((int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds));
+        sb.Append((int)DateTime.UtcNow.Subtract(new DateTime(1970, 1, 1)).TotalSeconds);
         sb.Append("&code=");
         sb.Append(code);
         sb.Append("&code_msg=");
@@ -2038,7 +2036,7 @@ class UpdateWorker : MonoBehaviour
         {
             Debug.Log("尝试DNS重连! 状态值: " + e.Status);
 
-            if (e.Status.ToString().Equals("NameResolutionFailure"))
+            if (e.Status == WebExceptionStatus.NameResolutionFailure)
             {
                 string ip = DnsRetryGet(APM_HOST);
 
@@ -2125,9 +2123,7 @@ class UpdateWorker : MonoBehaviour
 
     static void DealImageEtc(GameObject go, Shader etcShader, Texture2D alphaTex)
     {
-        Transform root = go.transform;
-        Image[] imgs = root.GetComponentsInChildren<Image>(true);
-        foreach (Image t in imgs)
+        foreach (Image t in go.transform.GetComponentsInChildren<Image>(true))
         {
             if (!t.sprite || !t.sprite.texture)
             {
@@ -2207,9 +2203,7 @@ class UpdateWorker : MonoBehaviour
                 //parse
                 if (m_length == 0)
                 {
-                    byte[] protoContent = m_result.ToArray();
-                   
-                    ParseProto(protoContent);
+                    ParseProto(m_result.ToArray());
                 }
                
             }
