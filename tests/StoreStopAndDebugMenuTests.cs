@@ -1,7 +1,7 @@
 using System.IO;
 using UnityEngine;
 
-public class RemainingJobsTests
+public class StoreStopAndDebugMenuTests
 {
     const string FileSize101 = "a.txt=3\nsub/b.txt=9\nc.txt=9\n";
 
