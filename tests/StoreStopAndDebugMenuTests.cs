@@ -3,8 +3,6 @@ using UnityEngine;
 
 public class StoreStopAndDebugMenuTests
 {
-    const string FileSize101 = "a.txt=3\nsub/b.txt=9\nc.txt=9\n";
-
     [Fact]
     public void NewBigVersionOnAndroidOffersTheGoogleStore()
     {
@@ -29,7 +27,7 @@ public class StoreStopAndDebugMenuTests
     {
         using (Run run = new Run())
         {
-            UpdateTests.Serve101(run, FileSize101);
+            UpdateTests.Serve101(run, UpdateTests.FileSize101);
             run.Start();
             run.StepUntil(() => File.Exists(Path.Combine(run.Sd, "TempDownload/a.txt")));
 
@@ -56,7 +54,7 @@ public class StoreStopAndDebugMenuTests
     {
         using (Run run = new Run())
         {
-            UpdateTests.Serve101(run, FileSize101);
+            UpdateTests.Serve101(run, UpdateTests.FileSize101);
             run.Write(run.Cdn, "1.0.1/c.txt", "123456789");
             run.Write(run.Cdn, "Version.txt", "Version=1.0.0\nBigVersion=1\nPrepareVersion=1.0.1\nPrepareBigVersion=1");
             Player.Command("key A D G");
@@ -81,7 +79,7 @@ public class StoreStopAndDebugMenuTests
         }
         using (Run run = new Run())
         {
-            UpdateTests.Serve101(run, FileSize101);
+            UpdateTests.Serve101(run, UpdateTests.FileSize101);
             Player.Command("key A D G");
             run.Start();
             run.StepUntil(() => Player.GuiLabels.Contains("Enter"));

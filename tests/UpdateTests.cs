@@ -8,6 +8,7 @@ using UnityEngine;
 public class UpdateTests
 {
     const string FileList101 = "a.txt=352441C2\nsub/b.txt=CBF43926\nc.txt=CBF43926\n";
+    internal const string FileSize101 = "a.txt=3\nsub/b.txt=9\nc.txt=9\n";
 
     internal static void Serve101(Run run, string fileSize)
     {
@@ -41,13 +42,13 @@ public class UpdateTests
     {
         using (Run run = new Run())
         {
-            Serve101(run, "a.txt=3\nsub/b.txt=9\nc.txt=9\n");
+            Serve101(run, FileSize101);
             run.Start();
 
             run.StepUntil(() => run.GameStarted);
 
             AssertUpdatedTo101(run);
-            Assert.Equal("a.txt=3\nsub/b.txt=9\nc.txt=9\n", run.Read(run.Sd, "VersionInfo/FileSize.txt"));
+            Assert.Equal(FileSize101, run.Read(run.Sd, "VersionInfo/FileSize.txt"));
             Assert.Contains("[txtTotalDetailProgress] 下載進度：0KB/0KB  (2/2)", run.Log);
             Assert.DoesNotContain("[Server] GET /1.0.1/c.txt", run.Log);
             Player.Step();
@@ -84,7 +85,7 @@ public class UpdateTests
     {
         using (Run run = new Run())
         {
-            Serve101(run, "a.txt=3\nsub/b.txt=9\nc.txt=9\n");
+            Serve101(run, FileSize101);
             run.Write(run.Cdn, "1.0.1/a.txt", "abd");
             run.Start();
 
@@ -113,7 +114,7 @@ public class UpdateTests
         {
             using (Run run = new Run())
             {
-                Serve101(run, "a.txt=3\nsub/b.txt=9\nc.txt=9\n");
+                Serve101(run, FileSize101);
                 run.Write(run.Sd, blocked, "a file where a folder goes");
                 run.Start();
 
