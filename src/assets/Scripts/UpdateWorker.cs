@@ -547,15 +547,15 @@ class UpdateWorker : MonoBehaviour
     #region javaSdk
     private bool NeedUpdate()
     {
-        string serVersion = Global.Dic["ServerVersion"].ToString();
+        string serverVersion = Global.Dic["ServerVersion"].ToString();
         string svrSmallVersion = Global.Dic["ServerSmallVersion"].ToString();
         string curSmallVersion = Global.Dic["currentSmallVersion"].ToString();
-        if (serVersion.EndsWith("999"))
+        if (serverVersion.EndsWith("999"))
         {
             return true;
         }
 
-        return !NeedPackageUpdate() && ((((Global.currentVersion != serVersion || (!string.IsNullOrEmpty(svrSmallVersion) && Global.currentVersion == serVersion && curSmallVersion != svrSmallVersion)) && !string.IsNullOrEmpty(serVersion))) || IsSmallPkgNotUpdated());
+        return !NeedPackageUpdate() && ((((Global.currentVersion != serverVersion || (!string.IsNullOrEmpty(svrSmallVersion) && Global.currentVersion == serverVersion && curSmallVersion != svrSmallVersion)) && !string.IsNullOrEmpty(serverVersion))) || IsSmallPkgNotUpdated());
     }
 
     private static int CompareVersion(string a, string b)
@@ -1194,13 +1194,13 @@ class UpdateWorker : MonoBehaviour
 
         Dictionary<string, string> LocalVersionDic = Global.Dic["LocalVersionDic"] as Dictionary<string, string>;
         Dictionary<string, string> ServerVersionDic = Global.Dic["ServerVersionDic"] as Dictionary<string, string>;
-        Dictionary<string, string> memorysTempDic = new Dictionary<string, string>(LocalVersionDic);
+        Dictionary<string, string> memoryTempDic = new Dictionary<string, string>(LocalVersionDic);
 
 
         // always update path1
-        memorysTempDic["Managed/Client.dll.bytes"] = ServerVersionDic["Managed/Client.dll.bytes"];
+        memoryTempDic["Managed/Client.dll.bytes"] = ServerVersionDic["Managed/Client.dll.bytes"];
         // always update path2
-        memorysTempDic["Managed/UpdateWorker.dll.bytes"] = ServerVersionDic["Managed/UpdateWorker.dll.bytes"];
+        memoryTempDic["Managed/UpdateWorker.dll.bytes"] = ServerVersionDic["Managed/UpdateWorker.dll.bytes"];
 
 
         if (string.IsNullOrEmpty(sdAppVersion) || sdAppVersion != Global.appVersion)
@@ -1236,7 +1236,7 @@ class UpdateWorker : MonoBehaviour
             }
         }
 
-        StartCoroutine(ResourceCheckUpdate(memorysTempDic));
+        StartCoroutine(ResourceCheckUpdate(memoryTempDic));
     }
 
     #endregion
@@ -1391,10 +1391,10 @@ class UpdateWorker : MonoBehaviour
 
         if (scrollTrans != null)
         {
-            Text t = scrollTrans.GetComponent<Text>();
-            if (t != null)
+            Text scrollText = scrollTrans.GetComponent<Text>();
+            if (scrollText != null)
             {
-                t.text = content;
+                scrollText.text = content;
             }
         }
         Transform btnOkTrans = panelTipTrans.Find("background/btnOk");
@@ -1616,7 +1616,7 @@ class UpdateWorker : MonoBehaviour
         return new WWW(url);
     }
 
-    private byte[] ReadBytes(Dictionary<string, string> tmp)
+    private byte[] ReadBytes(Dictionary<string, string> threeFieldDic)
     {
         if (m_www == null) return null;
 
@@ -2123,25 +2123,25 @@ class UpdateWorker : MonoBehaviour
 
     static void DealImageEtc(GameObject go, Shader etcShader, Texture2D alphaTex)
     {
-        foreach (Image t in go.transform.GetComponentsInChildren<Image>(true))
+        foreach (Image image in go.transform.GetComponentsInChildren<Image>(true))
         {
-            if (!t.sprite || !t.sprite.texture)
+            if (!image.sprite || !image.sprite.texture)
             {
                 continue;
             }
 
-            string textureName = t.sprite.texture.name;
+            string textureName = image.sprite.texture.name;
             string[] names = textureName.Split('_');
             if (names.Length < 2)
             {
                 continue;
             }
-            string shaderName = t.materialForRendering.shader.name;
+            string shaderName = image.materialForRendering.shader.name;
             if (shaderName == "UI/Default" || shaderName == "UI/SpriteETC")
             {
-                Material m = new Material(etcShader);
-                m.SetTexture("_AlphaTex", alphaTex);
-                t.material = m;
+                Material material = new Material(etcShader);
+                material.SetTexture("_AlphaTex", alphaTex);
+                image.material = material;
             }
         }
     }
