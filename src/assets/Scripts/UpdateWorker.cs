@@ -555,7 +555,7 @@ class UpdateWorker : MonoBehaviour
             return true;
         }
 
-        return !NeedPackageUpdate() && ((((Global.currentVersion != serverVersion || (!string.IsNullOrEmpty(svrSmallVersion) && Global.currentVersion == serverVersion && curSmallVersion != svrSmallVersion)) && !string.IsNullOrEmpty(serverVersion))) || IsSmallPkgNotUpdated());
+        return !NeedPackageUpdate() && (((Global.currentVersion != serverVersion || (!string.IsNullOrEmpty(svrSmallVersion) && Global.currentVersion == serverVersion && curSmallVersion != svrSmallVersion)) && !string.IsNullOrEmpty(serverVersion)) || IsSmallPkgNotUpdated());
     }
 
     private static int CompareVersion(string a, string b)
@@ -1453,8 +1453,7 @@ class UpdateWorker : MonoBehaviour
             m_isUsingHttps = false;
         }
         LogDebug("开始下载：" + url);
-        WWW www = new WWW(url);
-        return www;
+        return new WWW(url);
     }
 
     private IEnumerator BeginSafeDownload(string url, Func<Dictionary<string, string>, object> readFunc, int errorCode = 0, string crc = null, Dictionary<string, string> threeFieldDic = null)
@@ -1519,8 +1518,7 @@ class UpdateWorker : MonoBehaviour
 
                 try
                 {
-                    Uri uri = new Uri(url);
-                    string host = uri.Host;
+                    string host = new Uri(url).Host;
                     IPAddress[] addrs = Dns.GetHostAddresses(host);
                     string[] addresses = new string[addrs.Length];
                     for (int i = 0; i < addresses.Length; i++)
