@@ -683,12 +683,12 @@ class UpdateWorker : MonoBehaviour
             int totalBytes = 0;
             for (int i = 0; i < filesToDownload.Count; i++)
             {
-                int tempSize = 0;
+                int fileSize = 0;
                 if (serverFileSizeDic.ContainsKey(filesToDownload[i]))
                 {
-                    int.TryParse(serverFileSizeDic[filesToDownload[i]], out tempSize);
+                    int.TryParse(serverFileSizeDic[filesToDownload[i]], out fileSize);
                 }
-                totalBytes += tempSize;
+                totalBytes += fileSize;
             }
             totalBytes += patchLength;
 
@@ -844,12 +844,12 @@ class UpdateWorker : MonoBehaviour
                 }
                 SdSaveFile(DownloadDir + filesToDownload[fileIndex], fileBytes);
                 m_downloadFiles++;
-                int fileSizeKb = 0;
+                int fileSize = 0;
                 if (serverFileSizeDic.ContainsKey(filesToDownload[fileIndex]))
                 {
-                    int.TryParse(serverFileSizeDic[filesToDownload[fileIndex]], out fileSizeKb);
+                    int.TryParse(serverFileSizeDic[filesToDownload[fileIndex]], out fileSize);
                 }
-                m_downloadKBSize += fileSizeKb / 1024;
+                m_downloadKBSize += fileSize / 1024;
             }
 
             m_totalProgress = 98;
