@@ -47,7 +47,7 @@ class UpdateWorker : MonoBehaviour
     private int m_downloadingKBSize = 0;
     private string m_downloadFileName;
     private string patch_dir = "patch";
-    private bool m_debuging;
+    private bool m_debugging;
     private bool m_debugSkipUpdate;
     private bool m_useDebugUpdateVersion;
     private int  m_updateMode;
@@ -415,7 +415,7 @@ class UpdateWorker : MonoBehaviour
         if (Input.touchCount >= 5 || (Input.GetKey(KeyCode.A) && Input.GetKey(KeyCode.D) &&
             Input.GetKey(KeyCode.G)))
         {
-            m_debuging = true;
+            m_debugging = true;
         }
         else
         {
@@ -1243,7 +1243,7 @@ class UpdateWorker : MonoBehaviour
 
     private void OnGUI()
     {
-        if (!m_debuging)
+        if (!m_debugging)
         {
             return;
         }
@@ -1293,7 +1293,7 @@ class UpdateWorker : MonoBehaviour
 
             if (GUILayout.Button("退出調試模式", GUILayout.Height(80)))
             {
-                m_debuging = false;
+                m_debugging = false;
                 StartCoroutine(BeginCheckServerVersion());
             }
 
