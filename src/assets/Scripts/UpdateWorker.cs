@@ -2094,7 +2094,7 @@ class UpdateWorker : MonoBehaviour
         {
             getUrl = domain.Length > 1 ? getUrl + domain : "";
 
-            HttpWebRequest request = (HttpWebRequest)WebRequest.Create(getUrl);
+            WebRequest request = WebRequest.Create(getUrl);
             request.Method = "GET";
             request.Timeout = 5000;
             WebResponse webResponse = request.GetResponse();
